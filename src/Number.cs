@@ -66,7 +66,7 @@ internal sealed class NumberDownloaderForm : Form
                 : new Package("PopupAdCleaner 残留清理工具", "", "PopupAdCleaner.exe", true);
             states[i] = new DownloadState {
                 Package = package,
-                Target = Path.Combine(i == 4 ? desktop : Folder, package.FileName)
+                Target = Path.GetFullPath(Path.Combine(i == 4 ? desktop : Folder, package.FileName))
             };
             // Each row is 64 px tall. For example, row 6 starts at y = 115 + 5 × 64 = 435.
             var y = 115 + i * 64;
@@ -190,7 +190,7 @@ internal sealed class NumberDownloaderForm : Form
                 if (File.Exists(state.Target) &&
                     DownloadEngine.IsValidFile(state.Target, state.Package.Executable)) {
                     if (number == 6 && HashFile(state.Target) !=
-                        "08cc2f1c5d2cbec62d6f48a730416738c6e741021965dee8755f78330497c6ea")
+                        "7ba2c58f7ee3568ea19617863a9105c66cb0185bdcbcf5150c354d949106c827")
                         throw new IOException("已有 PopupAdCleaner.exe 与内置文件不一致，请先移走已有文件再输入 6。");
                     Finished(state, state.Target, true); return;
                 }
@@ -253,7 +253,7 @@ internal sealed class NumberDownloaderForm : Form
             // The extracted bytes are verified before they replace Target. Entry 6 must match this
             // same hash when it is reused.
             if (HashFile(temp) !=
-                "08cc2f1c5d2cbec62d6f48a730416738c6e741021965dee8755f78330497c6ea")
+                "7ba2c58f7ee3568ea19617863a9105c66cb0185bdcbcf5150c354d949106c827")
                 throw new IOException("内置文件校验失败。");
             DownloadEngine.CommitFile(state.Package, temp, state.Target);
             Finished(state, state.Target, false);
