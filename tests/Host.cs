@@ -43,7 +43,7 @@ public sealed class Host : IDisposable
         foreach (string log in Directory.GetFiles(Run, "*.log")) File.Delete(log);
     }
 
-    internal static string App(string name) { return Path.Combine(Run, "D:", "app", name); }
+    internal static string App(string name) { return Path.Combine(Run, @"D:\app", name); }
 
     /// <summary>What a stand-in of the run folder (cmd.exe, explorer.exe) logged, waiting for it to start.</summary>
     internal static string Logged(string log)
