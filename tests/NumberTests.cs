@@ -125,7 +125,7 @@ public sealed class NumberTests : IDisposable
 public sealed class BrowserTests
 {
     [Fact]
-    public void HeadlessBrowserDownloadCompletesInTheFolder()
+    public async Task HeadlessBrowserDownloadCompletesInTheFolder()
     {
         Host.Layout("");
         var completed = new TaskCompletionSource<string>();
@@ -137,8 +137,8 @@ public sealed class BrowserTests
             Completed = path => completed.TrySetResult(path),
             Failed = message => completed.TrySetException(new IOException(message))
         });
-        Assert.True(completed.Task.Wait(60000));
-        Assert.Equal(Host.App("geek.exe"), completed.Task.Result);
+        Assert.Same(completed.Task, await Task.WhenAny(completed.Task, Task.Delay(60000)));
+        Assert.Equal(Host.App("geek.exe"), await completed.Task);
         browser.CloseTestBrowser();
         browser.Dispose();
     }
