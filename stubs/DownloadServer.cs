@@ -101,9 +101,8 @@ internal sealed class DownloadServer : IDisposable
                 }
             }
         }
-        catch (IOException) { }
-        catch (SocketException) { }
-        catch (ObjectDisposedException) { }
+        // A client that hangs up, or fails the handshake, ends its own connection only.
+        catch (Exception) { }
     }
 
     private string Find(string path)
