@@ -59,6 +59,17 @@ public sealed class DownloaderTests
     }
 
     [Fact]
+    public void ClosingDuringARunStopsFirstThenCloses()
+    {
+        Host.Layout("");
+        Host.Enlarge("files.example/d/5585gvl00mtj/clash-for-windows.exe");
+        DownloaderForm form = RunToEnd("正在下载");
+        Ui.Close(form);
+        Assert.Empty(Host.LeftInApp());
+        Assert.True(Ui.On(() => form.IsDisposed));
+    }
+
+    [Fact]
     public void StoppedEngineThrowsAndLeavesNoFile()
     {
         Host.Layout("");

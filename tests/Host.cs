@@ -43,6 +43,20 @@ public sealed class Host : IDisposable
         foreach (string log in Directory.GetFiles(Run, "*.log")) File.Delete(log);
     }
 
+    /// <summary>Makes a served file 1.5 GB long, so that its download is still running when a test stops it.</summary>
+    internal static void Enlarge(string served)
+    {
+        using (var file = new FileStream(Path.Combine(Served, served), FileMode.Open)) file.SetLength(1536L << 20);
+    }
+
+    /// <summary>Waits until D:\app holds no file (the report aside), as a stopped download leaves it.</summary>
+    internal static string[] LeftInApp()
+    {
+        string[] left = null;
+        for (int attempt = 0; attempt < 50 && (left = Directory.GetFiles(App("")).Where(file => !file.EndsWith("下载记录.txt")).ToArray()).Length > 0; attempt++) Thread.Sleep(200);
+        return left;
+    }
+
     internal static string App(string name) { return Path.Combine(Run, @"D:\app", name); }
 
     /// <summary>What a stand-in of the run folder (cmd.exe, explorer.exe) logged, waiting for it to start.</summary>
@@ -119,5 +133,5 @@ internal static class Ui
         On(() => { Controls(form).OfType<Button>().First(control => control.Text == button).PerformClick(); return 0; });
     }
 
-    internal static void Close(Form form) { On(() => { form.Close(); return 0; }); }
+    internal static void Close(Form form) { On(() => { if (!form.IsDisposed) form.Close(); return 0; }); }
 }

@@ -108,6 +108,17 @@ public sealed class NumberTests : IDisposable
     }
 
     [Fact]
+    public void ClosingCancelsRunningDownloads()
+    {
+        Host.Enlarge("files.example/d/5585gvl00mtj/clash-for-windows.exe");
+        Enter("1");
+        Ui.WaitFor(form, "正在下载");
+        Ui.Close(form);
+        Assert.Empty(Host.LeftInApp());
+        Assert.Empty(Launched());
+    }
+
+    [Fact]
     public void FailedDirectDownloadFallsBackToChrome()
     {
         Environment.SetEnvironmentVariable("HTTPS_PROXY", null);
