@@ -65,7 +65,7 @@ internal sealed class BrowserDownloads : IDisposable {
                 try { if (File.Exists(portFile)) File.Delete(portFile); } catch (IOException) { }
                 // Port 0 lets the browser pick a free port and report it through
                 // DevToolsActivePort in the profile folder.
-                Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, Arguments = "--user-data-dir=\"" + profile + "\" --remote-debugging-port=0 --remote-debugging-address=127.0.0.1 --no-first-run --no-default-browser-check " + (headless ? "--headless=new " : "") + "about:blank" });
+                Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, Arguments = "--user-data-dir=\"" + profile + "\" --remote-debugging-port=0 --remote-debugging-address=127.0.0.1 --no-first-run --no-default-browser-check " + (headless ? "--headless=new " : "") + "about:blank" }).Dispose();
                 Stopwatch timer = Stopwatch.StartNew();
                 while (timer.ElapsedMilliseconds < 20000) {
                     if (disposed) throw new ObjectDisposedException("BrowserDownloads");
@@ -85,8 +85,8 @@ internal sealed class BrowserDownloads : IDisposable {
         string[] lines = File.ReadAllLines(portFile); int port; if (lines.Length < 2 || !int.TryParse(lines[0], out port) || port < 1 || port > 65535 || !lines[1].StartsWith("/devtools/browser/", StringComparison.Ordinal)) throw new IOException("浏览器连接信息未就绪。");
         ClientWebSocket connection = new ClientWebSocket(); connection.Options.Proxy = null;
         // Each connection gets its own receive thread, and a socket is stored only after its
-        // handshake succeeds within 2.5 s.
-        using (CancellationTokenSource timeout = new CancellationTokenSource(2500)) connection.ConnectAsync(new Uri("ws://127.0.0.1:" + port + lines[1]), timeout.Token).GetAwaiter().GetResult();
+        // handshake succeeds within 2.5 s; a connection whose handshake fails is disposed.
+        using (CancellationTokenSource timeout = new CancellationTokenSource(2500)) try { connection.ConnectAsync(new Uri("ws://127.0.0.1:" + port + lines[1]), timeout.Token).GetAwaiter().GetResult(); } catch { connection.Dispose(); throw; }
         socket = connection;
         new Thread(() => Receive(connection)) { IsBackground = true }.Start();
     }

@@ -132,9 +132,10 @@ internal sealed class NumberDownloaderForm : Form
         FormClosing += (sender, e) => {
             closing = true;
             // The worker's using block may dispose the engine at the same moment, so an
-            // ObjectDisposedException from Cancel is swallowed.
-            foreach (var state in states) if (state.Engine != null)
-                try { state.Engine.Cancel(); } catch (ObjectDisposedException) { }
+            // ObjectDisposedException from Cancel is swallowed. The field is read once, as the
+            // worker's finally block may clear it between a check and the call.
+            foreach (var state in states) { var engine = state.Engine; if (engine != null)
+                try { engine.Cancel(); } catch (ObjectDisposedException) { } }
             // Runners are disposed under browserLock. InBrowser checks closing under the same
             // lock, so no runner can be added after this loop has run.
             lock (browserLock) foreach (var browser in browsers.Values) browser.Dispose();
@@ -177,8 +178,10 @@ internal sealed class NumberDownloaderForm : Form
             Directory.CreateDirectory(Path.GetDirectoryName(state.Target));
         }
         catch (Exception ex) { AddLog(ex.Message); return; }
-        // Busy is set before the work is queued, so the next Enter sees it immediately.
+        // Busy is set before the work is queued, so the next Enter sees it immediately. Launched is
+        // cleared, so that the file of this new job is opened even if an earlier job opened one.
         state.Busy = true;
+        state.Launched = false;
         state.Status.ForeColor = Color.FromArgb(24, 45, 72);
         state.Status.Text = "准备处理…";
         AddLog("已加入：" + state.Package.Name);
@@ -350,7 +353,7 @@ internal sealed class NumberDownloaderForm : Form
             state.Bar.Value = 100;
             state.Status.ForeColor = Color.FromArgb(24, 122, 75);
             state.Status.Text = existing ? "已有文件，跳过下载，正在打开" : "已完成，正在打开";
-            // Launched stops a second Finished for the same entry from opening the file again. The
+            // Launched stops a second Finished of the same job from opening the file again. The
             // status and log still update on a repeat call.
             if (!state.Launched) try {
                 launch(state.Target, state.Package.Executable);

@@ -66,6 +66,7 @@ public sealed class DownloaderTests
         DownloaderForm form = RunToEnd("正在下载");
         Ui.Close(form);
         Assert.Empty(Host.LeftInApp());
+        for (int attempt = 0; attempt < 50 && !Ui.On(() => form.IsDisposed); attempt++) System.Threading.Thread.Sleep(200);
         Assert.True(Ui.On(() => form.IsDisposed));
     }
 

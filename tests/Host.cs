@@ -59,11 +59,11 @@ public sealed class Host : IDisposable
 
     internal static string App(string name) { return Path.Combine(Run, @"D:\app", name); }
 
-    /// <summary>What a stand-in of the run folder (cmd.exe, explorer.exe) logged, waiting for it to start.</summary>
+    /// <summary>What a stand-in of the run folder (cmd.exe, explorer.exe) logged, waiting for its line.</summary>
     internal static string Logged(string log)
     {
         log = Path.Combine(Run, log);
-        for (int attempt = 0; attempt < 50 && !File.Exists(log); attempt++) Thread.Sleep(200);
+        for (int attempt = 0; attempt < 50 && !(File.Exists(log) && new FileInfo(log).Length > 0); attempt++) Thread.Sleep(200);
         return File.ReadAllText(log);
     }
 

@@ -66,13 +66,17 @@ public sealed class NumberTests : IDisposable
     }
 
     [Fact]
-    public void CleanerIsExtractedLaunchedAndThenIgnored()
+    public void CleanerIsExtractedLaunchedIgnoredAndOpenedAgainOnceRemoved()
     {
         Enter("6");
         Ui.WaitFor(form, "已打开：" + Host.App("PopupAdCleaner.exe"));
         Enter("6");
         Ui.WaitFor(form, "已完成，已忽略重复编号");
         Assert.Equal(new[] { Host.App("PopupAdCleaner.exe") }, Launched());
+        File.Delete(Host.App("PopupAdCleaner.exe"));
+        Enter("6");
+        for (int attempt = 0; attempt < 50 && Launched().Length < 2; attempt++) Thread.Sleep(200);
+        Assert.Equal(new[] { Host.App("PopupAdCleaner.exe"), Host.App("PopupAdCleaner.exe") }, Launched());
     }
 
     [Fact]
