@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 /// <summary>
 /// Plain data holder for one package: its callbacks, a guid and a download name.
