@@ -151,9 +151,9 @@ internal sealed class BrowserDownloads : IDisposable {
                         lock (sync) active.Remove(guid);
                         // Validation and the file wait run off the receive thread so that sleeping
                         // here never stalls delivery of command replies and other progress events.
-                        if (state == "canceled") current.Failed("浏览器取消了下载，输入相同编号可重试。"); else { BrowserJob completedJob = current; string filePath = Value(parameters, "filePath"); ThreadPool.QueueUserWorkItem(delegate {
+                        if (state == "canceled") current.Failed("浏览器取消了下载，输入相同编号可重试。"); else { string filePath = Value(parameters, "filePath"); ThreadPool.QueueUserWorkItem(delegate {
                             try {
-                                string path = string.IsNullOrEmpty(filePath) ? Path.Combine(folder, completedJob.DownloadName) : Path.GetFullPath(filePath);
+                                string path = string.IsNullOrEmpty(filePath) ? Path.Combine(folder, current.DownloadName) : Path.GetFullPath(filePath);
                                 // The final path must sit directly in the download folder; a file
                                 // in a subfolder or elsewhere fails the job even if the browser
                                 // reported completion.
@@ -161,10 +161,10 @@ internal sealed class BrowserDownloads : IDisposable {
                                 // The completed event can come before the file is visible at its
                                 // final name, so poll up to 50 × 100 ms = 5 s before validating.
                                 for (int attempt = 0; attempt < 50 && !File.Exists(path); attempt++) Thread.Sleep(100);
-                                if (!DownloadEngine.IsValidFile(path, completedJob.Package.Executable)) throw new IOException("浏览器下载内容不是有效的安装包或脚本。");
-                                if (!disposed) completedJob.Completed(path);
+                                if (!DownloadEngine.IsValidFile(path, current.Package.Executable)) throw new IOException("浏览器下载内容不是有效的安装包或脚本。");
+                                if (!disposed) current.Completed(path);
                             }
-                            catch (Exception ex) { if (!disposed) completedJob.Failed(ex.Message); }
+                            catch (Exception ex) { if (!disposed) current.Failed(ex.Message); }
                         }); }
                     }
                 }

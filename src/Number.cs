@@ -147,7 +147,7 @@ internal sealed class NumberDownloaderForm : Form
         // Updates posted by pool threads are dropped once closing begins or before the handle
         // exists. BeginInvoke can still throw while the handle is being torn down.
         if (closing || IsDisposed || !IsHandleCreated) return;
-        try { BeginInvoke((Delegate)action); }
+        try { BeginInvoke(action); }
         catch (InvalidOperationException) { }
     }
 
