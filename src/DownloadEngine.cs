@@ -82,11 +82,11 @@ internal sealed class DownloadEngine : IDisposable
                 request.ReadWriteTimeout = 45000;
                 request.UserAgent = "AppPackageDownloader/1.0";
                 request.AutomaticDecompression = DecompressionMethods.None;
-                string windowsProxy = Environment.GetEnvironmentVariable("HTTPS_PROXY");
-                Uri windowsProxyUri;
-                if (!string.IsNullOrEmpty(windowsProxy) && Uri.TryCreate(windowsProxy, UriKind.Absolute, out windowsProxyUri))
-                    if (windowsProxyUri.Scheme == "http" || windowsProxyUri.Scheme == "https")
-                        request.Proxy = new WebProxy(windowsProxyUri);
+                string proxy = Environment.GetEnvironmentVariable("HTTPS_PROXY");
+                Uri proxyUri;
+                if (!string.IsNullOrEmpty(proxy) && Uri.TryCreate(proxy, UriKind.Absolute, out proxyUri))
+                    if (proxyUri.Scheme == "http" || proxyUri.Scheme == "https")
+                        request.Proxy = new WebProxy(proxyUri);
                 lock (requestLock) { CheckCancellation(); currentRequest = request; }
 
                 using (var response = (HttpWebResponse)request.GetResponse())

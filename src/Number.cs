@@ -325,11 +325,11 @@ internal sealed class NumberDownloaderForm : Form
         // deleted, and a failed delete is ignored.
         if (!string.Equals(Path.GetFullPath(source), state.Target,
             StringComparison.OrdinalIgnoreCase)) {
-            var final = state.Target + "." + Guid.NewGuid().ToString("N") + ".part";
+            var temp = state.Target + "." + Guid.NewGuid().ToString("N") + ".part";
             try {
-                File.Copy(source, final);
-                DownloadEngine.CommitFile(state.Package, final, state.Target);
-            } finally { if (File.Exists(final)) File.Delete(final); }
+                File.Copy(source, temp);
+                DownloadEngine.CommitFile(state.Package, temp, state.Target);
+            } finally { if (File.Exists(temp)) File.Delete(temp); }
             try { File.Delete(source); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
